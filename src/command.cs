@@ -19,7 +19,7 @@ namespace KaleidescapeMediaInterface
 
         public static string buildCommandString(string DeviceID, string Sequence, string Message)
         {
-            return "";
+            return DeviceID + "/" + Sequence + "/" + Message;
         }
 
         /// <summary>

@@ -175,13 +175,12 @@ namespace KaleidescapeMediaInterface
         }
 
         /// <summary>
-        /// The content_handle argument is ignored and an empty ContentDetails is returned at once;
+        /// Asks for the details of the given title and returns an empty ContentDetails at once;
         /// the details arrive later through contentDetailsChanged.
         /// </summary>
         public ContentDetails getContent(string content_handle)
         {
-            string cmd = "1.0-S_ca4fb";
-            string mess = string.Format("{0}{1}", commands.GET_CONTENT_DETAILS, cmd);
+            string mess = string.Format("{0}{1}{2}::", commandPrefix, commands.GET_CONTENT_DETAILS, content_handle);
             executeCommand(mess);
             return new ContentDetails();
         }

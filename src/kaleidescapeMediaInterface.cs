@@ -947,6 +947,10 @@ namespace KaleidescapeMediaInterface
         public void startListening()
         {
             this.player.listen();
+            if (this.buildlibraryonnextrun)
+            {
+                new System.Threading.Thread(buildLibrary).Start();
+            }
         }
 
         public void stopListening()
@@ -1089,30 +1093,35 @@ namespace KaleidescapeMediaInterface
             this.testdeviceip = "";
             Kaleidescape testPlayer = new Kaleidescape(_testPlayerAddress, _testPlayerPort);
             testPlayer.deviceInfoChanged += testplayer_deviceInfoChanged;
-            testPlayer.listen();
-            testPlayer.updateUiState();
-            testPlayer.updatePlayStatus();
-            testPlayer.updateHighlightedSelection();
-            try
+            if (testPlayer.isConnected())
             {
-                int retrycount = 2;
-                // These fields were just set to empty strings and are never null, so each loop
-                // body is skipped. trycommand would also go to the main player rather than the
-                // test player.
-                for (int i = 0; this.testdeviceip == null && i < retrycount; i++)
+                testPlayer.listen();
+                testPlayer.updateUiState();
+                testPlayer.updatePlayStatus();
+                testPlayer.updateHighlightedSelection();
+                try
                 {
-                    trycommand("GET_DEVICE_INFO:");
+                    int retrycount = 2;
+                    // Each query goes to the test player, and is sent again after a second while its
+                    // field is still empty, since only the first reply of each read is acted on.
+                    for (int i = 0; this.testdeviceip == "" && i < retrycount; i++)
+                    {
+                        testPlayer.executeCommand(this.commandPrefix + "GET_DEVICE_INFO:");
+                        System.Threading.Thread.Sleep(1000);
+                    }
+                    for (int i = 0; this.testdevicename == "" && i < retrycount; i++)
+                    {
+                        testPlayer.executeCommand(this.commandPrefix + "GET_FRIENDLY_NAME:");
+                        System.Threading.Thread.Sleep(1000);
+                    }
+                    for (int i = 0; this.testdevicetype == "" && i < retrycount; i++)
+                    {
+                        testPlayer.executeCommand(this.commandPrefix + "GET_DEVICE_TYPE_NAME:");
+                        System.Threading.Thread.Sleep(1000);
+                    }
                 }
-                for (int i = 0; this.testdevicename == null && i < retrycount; i++)
-                {
-                    trycommand("GET_FRIENDLY_NAME:");
-                }
-                for (int i = 0; this.testdevicetype == null && i < retrycount; i++)
-                {
-                    trycommand("GET_DEVICE_TYPE_NAME:");
-                }
+                catch { }
             }
-            catch { }
 
             if (testPlayer.isConnected())
             {

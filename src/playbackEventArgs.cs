@@ -1,7 +1,5 @@
 using System;
 using MediaPlayerInterface;
-using MoviePoster.Providers;
-using MoviePoster.Common;
 
 namespace KaleidescapeMediaInterface
 {
