@@ -157,8 +157,8 @@ namespace KaleidescapeMediaInterface
             for (var i = 0; i < bits.Count; i++)
             {
                 // A field ending in a backslash had its ':' escaped, so it is rejoined with the
-                // next field before the fields are counted.
-                if (bits[i].EndsWith("\\") &&  bits.Count > i)
+                // next field, as often as it has escaped ':', before the fields are counted.
+                while (bits[i].EndsWith("\\") && bits.Count > i + 1)
                 {
                     bits[i] += ":" + bits[i + 1];
                     bits.RemoveAt(i + 1);

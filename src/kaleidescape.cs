@@ -294,11 +294,19 @@ namespace KaleidescapeMediaInterface
 
             // Reached once the loop ends or throws. If the link is gone, it reconnects and starts
             // listening again by recursion, which happens even after stoplisten has cleared
-            // _listen.
+            // _listen. A failed reconnect is only logged and ends the listening.
             if (tc == null || !tc.IsConnected)
             {
                 // trying to reconnect
-                tc = new TelnetConnection(hostaddress, tcpPort);
+                try
+                {
+                    tc = new TelnetConnection(hostaddress, tcpPort);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Error connecting: " + ex.Message);
+                    return;
+                }
                 listenfordata();
             }
                

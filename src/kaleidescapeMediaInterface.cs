@@ -1102,22 +1102,23 @@ namespace KaleidescapeMediaInterface
                 try
                 {
                     int retrycount = 2;
-                    // Each query goes to the test player, and is sent again after a second while its
-                    // field is still empty, since only the first reply of each read is acted on.
-                    for (int i = 0; this.testdeviceip == "" && i < retrycount; i++)
+                    // Each query goes to the test player, and is sent again every 200 ms, five times a
+                    // try as trycommand does, while its field is still empty, since only the first
+                    // reply of each read is acted on.
+                    for (int i = 0; this.testdeviceip == "" && i < retrycount * 5; i++)
                     {
                         testPlayer.executeCommand(this.commandPrefix + "GET_DEVICE_INFO:");
-                        System.Threading.Thread.Sleep(1000);
+                        System.Threading.Thread.Sleep(200);
                     }
-                    for (int i = 0; this.testdevicename == "" && i < retrycount; i++)
+                    for (int i = 0; this.testdevicename == "" && i < retrycount * 5; i++)
                     {
                         testPlayer.executeCommand(this.commandPrefix + "GET_FRIENDLY_NAME:");
-                        System.Threading.Thread.Sleep(1000);
+                        System.Threading.Thread.Sleep(200);
                     }
-                    for (int i = 0; this.testdevicetype == "" && i < retrycount; i++)
+                    for (int i = 0; this.testdevicetype == "" && i < retrycount * 5; i++)
                     {
                         testPlayer.executeCommand(this.commandPrefix + "GET_DEVICE_TYPE_NAME:");
-                        System.Threading.Thread.Sleep(1000);
+                        System.Threading.Thread.Sleep(200);
                     }
                 }
                 catch { }

@@ -40,10 +40,10 @@ namespace KaleidescapeMediaInterface.Tests
         [Fact]
         public void unescapesColonsAndSlashesInAField()
         {
-            var em = Command.parseCommandResponse(reply(@"01/1/000:CONTENT_DETAILS:10:Cover_URL:file\:\/\/\/movies\/cover.png:"));
+            var em = Command.parseCommandResponse(reply(@"01/1/000:CONTENT_DETAILS:10:Cover_URL:http\:\/\/player\:8080\/cover.png:"));
 
             Assert.True(em.isvalidchecksum);
-            Assert.Equal(new[] { "10", "Cover_URL", "file:///movies/cover.png" }, em.responseparameters);
+            Assert.Equal(new[] { "10", "Cover_URL", "http://player:8080/cover.png" }, em.responseparameters);
         }
 
         [Fact]

@@ -24,8 +24,7 @@ namespace KaleidescapeMediaInterface.Tests
         private string configFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
         /// <summary>
-        /// With withPlayer false, the plug-in is pointed at a port where nothing listens and is not
-        /// started listening.
+        /// With withPlayer false, the plug-in is pointed at a port where nothing listens.
         /// </summary>
         public PluginRun(Dictionary<string, string> settings = null, int port = 0, bool withPlayer = true)
         {
@@ -44,10 +43,7 @@ namespace KaleidescapeMediaInterface.Tests
             plugin.loadSettings();
             writeSettings(values);
             plugin.InitInterface();
-            if (withPlayer)
-            {
-                plugin.startListening();
-            }
+            plugin.startListening();
         }
 
         public void writeSettings(Dictionary<string, string> values)

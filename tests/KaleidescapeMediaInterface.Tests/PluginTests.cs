@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -47,6 +48,16 @@ namespace KaleidescapeMediaInterface.Tests
                 Assert.False(raised.isConnected);
                 Assert.NotNull(raised.icon);
             }
+            // The test host outlives an exception on another thread, where the host program ends, so
+            // the host stand-in is started on the unreachable player as well.
+            var config = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var host = Process.Start(new ProcessStartInfo("mono", string.Join(" ", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe"), Path.Combine(PluginRun.pluginFolder, "KaleidescapeMediaInterface.dll"), config, "127.0.0.1", PluginRun.freePort())) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            Thread.Sleep(3000);
+            Assert.False(host.HasExited);
+            host.StandardInput.WriteLine("host");
+            host.StandardInput.WriteLine("quit");
+            Assert.Contains("connected host: " + Environment.NewLine, host.StandardOutput.ReadToEnd());
+            Directory.Delete(config, true);
         }
 
         [Fact]
