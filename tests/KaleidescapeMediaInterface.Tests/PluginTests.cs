@@ -56,7 +56,7 @@ namespace KaleidescapeMediaInterface.Tests
             Assert.False(host.HasExited);
             host.StandardInput.WriteLine("host");
             host.StandardInput.WriteLine("quit");
-            Assert.Contains("connected host: " + Environment.NewLine, host.StandardOutput.ReadToEnd());
+            Assert.Matches("(?m)^connected host: \r?$", host.StandardOutput.ReadToEnd());
             Directory.Delete(config, true);
         }
 
