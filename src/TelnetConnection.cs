@@ -22,7 +22,7 @@ namespace KaleidescapeMediaInterface
 
         public bool IsConnected
         {
-            get { return tcpSocket.Connected; }
+            get { return tcpSocket.Client != null && tcpSocket.Connected; }
         }
 
         public void WriteLine(string cmd)

@@ -36,14 +36,14 @@ namespace KaleidescapeMediaInterface
             {
                 if (escaped)
                 {
+                    // An escaped 'n', 'r' or 't' becomes the matching control character; a 'd' or
+                    // any other character stands for itself.
+                    escapedchar = ch;
                     switch (ch)
                     {
                         case 'd':
                             break;
                         case 'n':
-                            // An escaped 'n', 'r' or 't' becomes the matching control character; a
-                            // 'd' or any unlisted letter repeats whatever escapedchar last held,
-                            // which starts as '\0'.
                             escapedchar = '\n';
                             break;
                         case 'r':

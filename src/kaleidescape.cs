@@ -261,6 +261,15 @@ namespace KaleidescapeMediaInterface
                                 var rawdata = Command.parseCommandResponse(dat);
                                 if (rawdata != null && rawdata.isvalidchecksum)
                                 {
+                                    // Every reply but a content detail line starts a new group,
+                                    // so the group before it is inspected first.
+                                    if (d.eventMessage.Count > 0 && rawdata.messagename != response.CONTENT_DETAILS)
+                                    {
+                                        inpectData(d);
+                                        OnDataRecieved(d);
+                                        d = new dataRecievedEventArgs();
+                                        d.eventMessage = new List<EventMessage>();
+                                    }
                                     try
                                     {
                                         d.eventMessage.Add(rawdata);
@@ -279,8 +288,8 @@ namespace KaleidescapeMediaInterface
                             }
                         }
                      
-                        // inpectData dispatches on the first valid line only, so a chunk that
-                        // mixes reply types is handled according to the first one.
+                        // inpectData dispatches on the first line of a group, which carries a
+                        // content overview's detail lines with it.
                         inpectData(d);
                         OnDataRecieved(d);
                     }
@@ -292,14 +301,16 @@ namespace KaleidescapeMediaInterface
 
             }
 
-            // Reached once the loop ends or throws. If the link is gone, it reconnects and starts
-            // listening again by recursion, which happens even after stoplisten has cleared
-            // _listen. A failed reconnect is only logged and ends the listening.
-            if (tc == null || !tc.IsConnected)
+            // Reached once the loop ends or throws. Unless stoplisten has cleared _listen, it
+            // reconnects if the link is gone, and starts listening again by recursion. A failed
+            // reconnect is only logged and ends the listening.
+            if (_listen && (tc == null || !tc.IsConnected))
             {
                 // trying to reconnect
                 try
                 {
+                    if (tc != null)
+                        tc.disconnect();
                     tc = new TelnetConnection(hostaddress, tcpPort);
                 }
                 catch (Exception ex)
@@ -307,6 +318,11 @@ namespace KaleidescapeMediaInterface
                     Console.WriteLine("Error connecting: " + ex.Message);
                     return;
                 }
+                listenfordata();
+            }
+            else if (_listen)
+            {
+                // the loop threw while the link is still up
                 listenfordata();
             }
                

@@ -316,8 +316,12 @@ namespace KaleidescapeMediaInterface
         void initPlayer()
         {
             // Each call builds a new player and subscribes its handlers. trycommand calls this
-            // repeatedly while disconnected, so earlier instances stay subscribed to these
-            // handlers.
+            // repeatedly while disconnected, so the player it replaces is stopped and disconnected,
+            // and the new one listens in its place while listening is on.
+            if (this.player != null)
+            {
+                this.player.stoplistenanddisconnect();
+            }
             this.player = new Kaleidescape(this.ServerAddress, this.ServerPort);
             this.player.dataRecieved += player_dataRecieved;
             this.player.highlightedSlectionChanged += player_highlightedSlectionChanged;
@@ -326,6 +330,10 @@ namespace KaleidescapeMediaInterface
             this.player.powerStateChanged += player_powerStateChanged;
             this.player.uiStateChanged += player_uiStateChanged;
             this.player.deviceInfoChanged += player_deviceInfoChanged;
+            if (this.listenForMediaPlayer)
+            {
+                this.player.listen();
+            }
         }
 
         public bool InitInterface()
@@ -462,13 +470,12 @@ namespace KaleidescapeMediaInterface
         #region IMediaPlayerInterface Members
             
         /// <summary>
-        /// Reads the power and UI state without null checks, so it requires both states to have
-        /// arrived already.
+        /// False until both the power and the UI state have arrived.
         /// </summary>
         public bool isMediaPlaying()
         {
             bool m = false;
-            if (player._powerstate.state == powerstate.powered_on && player._uiState.screen == screen.playing_a_movie)
+            if (player._powerstate != null && player._powerstate.state == powerstate.powered_on && player._uiState != null && player._uiState.screen == screen.playing_a_movie)
             {
                 m = true;
             }
@@ -714,8 +721,8 @@ namespace KaleidescapeMediaInterface
         /// <summary>
         /// Returns PLAYING, PAUSED or STOPPED. It raises PlaybackStopped only on a change into
         /// STOPPED, which is tracked by persistentstatus, so a repeated stop is reported only once.
-        /// It requests the UI state when none has arrived, although the reply may come too late for
-        /// this call.
+        /// It requests the UI and power states when they have not arrived, although the replies may
+        /// come too late for this call, which then reports STOPPED.
         /// </summary>
         public MediaPlayerInterface.playbackStatus getPlaybackStatus()
         {
@@ -725,9 +732,12 @@ namespace KaleidescapeMediaInterface
             {
                 player.updateUiState();
             }
+            if (player._powerstate == null)
+            {
+                player.executeCommand(commandPrefix + commands.GET_DEVICE_POWER_STATE);
+            }
 
-            // The power state is read without a null check.
-            if (player._powerstate.state == powerstate.powered_on && player._uiState != null && player._uiState.screen == screen.playing_a_movie)
+            if (player._powerstate != null && player._powerstate.state == powerstate.powered_on && player._uiState != null && player._uiState.screen == screen.playing_a_movie)
             { //we are powered on and on the playing a movie screen
                 // While the playing screen is shown, a missing play status still counts as
                 // PLAYING.
@@ -768,7 +778,7 @@ namespace KaleidescapeMediaInterface
             }
             else
             {
-                if (player._powerstate.state == powerstate.off || player._uiState == null || player._uiState.screen != screen.playing_a_movie)
+                if (player._powerstate == null || player._powerstate.state == powerstate.off || player._uiState == null || player._uiState.screen != screen.playing_a_movie)
                 {//this case happens when we start MP but are not playing any media.
 
                     this.playStatus = MediaPlayerInterface.playbackStatus.STOPPED;
@@ -804,10 +814,10 @@ namespace KaleidescapeMediaInterface
                 catch { }
                 // With local art enabled, the poster comes only from the player's high-resolution
                 // cover URL, and no TMDb fallback is tried. Backslashes are removed from the URL
-                // before the request.
+                // before the request; without a URL the request fails and no poster is given.
                 if (getlocalart)
                 {
-                    string coverurl = player._contentdetails.HiRes_Cover_URL.Replace("\\", "");
+                    string coverurl = (player._contentdetails.HiRes_Cover_URL != null) ? player._contentdetails.HiRes_Cover_URL.Replace("\\", "") : "";
                     try
                     {
                         System.Drawing.Image img = System.Drawing.Image.FromStream(System.Net.WebRequest.Create(coverurl).GetResponse().GetResponseStream());
@@ -946,15 +956,27 @@ namespace KaleidescapeMediaInterface
 
         public void startListening()
         {
+            this.listenForMediaPlayer = true;
             this.player.listen();
             if (this.buildlibraryonnextrun)
             {
-                new System.Threading.Thread(buildLibrary).Start();
+                new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        buildLibrary();
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("Error building library: " + ex.Message);
+                    }
+                }).Start();
             }
         }
 
         public void stopListening()
         {
+            this.listenForMediaPlayer = false;
             this.player.stoplistenanddisconnect();
         }
 
@@ -1103,8 +1125,7 @@ namespace KaleidescapeMediaInterface
                 {
                     int retrycount = 2;
                     // Each query goes to the test player, and is sent again every 200 ms, five times a
-                    // try as trycommand does, while its field is still empty, since only the first
-                    // reply of each read is acted on.
+                    // try as trycommand does, while its field is still empty.
                     for (int i = 0; this.testdeviceip == "" && i < retrycount * 5; i++)
                     {
                         testPlayer.executeCommand(this.commandPrefix + "GET_DEVICE_INFO:");
@@ -1144,7 +1165,7 @@ namespace KaleidescapeMediaInterface
                     }
                     System.Threading.Thread.Sleep(500);
                 }
-                
+                testPlayer.stoplistenanddisconnect();
             }
             else
             {

@@ -44,6 +44,8 @@ namespace KaleidescapeMediaInterface.Tests
 
             Assert.True(em.isvalidchecksum);
             Assert.Equal(new[] { "10", "Cover_URL", "http://player:8080/cover.png" }, em.responseparameters);
+            // Any other escaped character stands for itself.
+            Assert.Equal("The 3d Man!", Command.parseCommandResponse(reply(@"01/1/000:CONTENT_DETAILS:2:Title:The 3\d Man\!:")).responseparameters[2]);
         }
 
         [Fact]

@@ -64,11 +64,43 @@ namespace KaleidescapeMediaInterface.Tests
             try
             {
                 k.listen();
+                k.updateUiState();
                 k.getContent("26-0.0-S_c0000002");
+                k.updatePlayStatus();
 
                 Assert.True(arrived.WaitOne(TimeSpan.FromSeconds(10)));
                 Assert.Equal("Nosferatu", raised.Title);
                 Assert.Equal("26-0.0-S_c0000002", raised.Content_handle);
+                // The replies read along with the details count as well.
+                Assert.True(PluginRun.poll(() => k._uiState != null && k._playstatus != null, 10));
+            }
+            finally
+            {
+                k.stoplistenanddisconnect();
+                player.Stop();
+            }
+        }
+
+        [Fact]
+        public void keepsListeningUntilStopped()
+        {
+            var player = new PlayerStandIn.PlayerStandIn(0, PluginRun.moviesFile);
+            player.Start();
+            var k = new Kaleidescape("127.0.0.1", player.Port);
+            var thrown = false;
+            k.dataRecieved += (s, e) => { if (!thrown) { thrown = true; throw new InvalidOperationException(); } };
+            try
+            {
+                k.listen();
+                k.updateUiState();
+                Assert.True(PluginRun.poll(() => thrown, 10));
+                k.updatePlayStatus();
+                Assert.True(PluginRun.poll(() => k._playstatus != null, 10));
+
+                // Where the listen thread ends after a stop, it doesn't connect again.
+                k.stoplistenanddisconnect();
+                k.listenfordata();
+                Assert.False(k.isConnected());
             }
             finally
             {

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using MediaPlayerInterface;
 using MoviePosterCommon;
 using Xunit;
@@ -50,7 +52,12 @@ namespace KaleidescapeMediaInterface.Tests
             }
             // The test host outlives an exception on another thread, where the host program ends, so
             // the host stand-in is started on the unreachable player as well.
+            // It is set to scan the library on start as well.
             var config = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var configured = new kaleidescapeMediaInterface();
+            configured.setPluginConfigLocation(config, 0);
+            configured.loadSettings();
+            Host.Host.writeSettings(configured.getSettings(), new Dictionary<string, string> { { "buildonnextrun", "True" } });
             var host = Process.Start(new ProcessStartInfo("mono", string.Join(" ", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe"), Path.Combine(PluginRun.pluginFolder, "KaleidescapeMediaInterface.dll"), config, "127.0.0.1", PluginRun.freePort())) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
             Thread.Sleep(3000);
             Assert.False(host.HasExited);
@@ -90,6 +97,21 @@ namespace KaleidescapeMediaInterface.Tests
                 var after = stopped;
                 Assert.Equal(playbackStatus.STOPPED, run.plugin.getPlaybackStatus());
                 Assert.Equal(after, stopped);
+            }
+        }
+
+        [Fact]
+        public void reportsNothingPlayingUntilThePlayerHasAnswered()
+        {
+            using (var run = new PluginRun())
+            {
+                Assert.False(run.plugin.isMediaPlaying());
+                Assert.Equal(playbackStatus.STOPPED, run.plugin.getPlaybackStatus());
+                // The power state it asks for lets the highlighted title come as well.
+                Assert.True(PluginRun.poll(() => run.plugin.getPlaybackStatus() == playbackStatus.STOPPED && !string.IsNullOrEmpty(run.plugin.getNowPlaying().title)));
+
+                run.send("PLAY:");
+                Assert.True(PluginRun.poll(() => run.plugin.getPlaybackStatus() == playbackStatus.PLAYING));
             }
         }
 
@@ -146,6 +168,10 @@ namespace KaleidescapeMediaInterface.Tests
                 var local = run.plugin.getNowPlayingArtwork();
                 Assert.Equal(27, local.posterImage.Width);
                 Assert.Null(local.fanartImage);
+
+                var player = (Kaleidescape)typeof(kaleidescapeMediaInterface).GetField("player", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(run.plugin);
+                player._contentdetails = new ContentDetails { Title = "Metropolis", Year = "1927" };
+                Assert.Null(run.plugin.getNowPlayingArtwork().posterImage);
             }
         }
 
@@ -178,6 +204,25 @@ namespace KaleidescapeMediaInterface.Tests
                 Assert.Equal(libraryIds, raised.Select(p => p.posterid));
                 Assert.Equal(libraryIds, run.plugin.getPosterLibrary().Select(p => p.posterid));
                 Assert.Equal("Kaleidescape", raised[0].source);
+            }
+            // A player that was unreachable when the plug-in started is scanned once it is up.
+            var port = PluginRun.freePort();
+            using (var run = new PluginRun(new Dictionary<string, string> { { "port", port.ToString() } }, withPlayer: false))
+            {
+                Thread.Sleep(2000);
+                var player = new PlayerStandIn.PlayerStandIn(port, PluginRun.moviesFile);
+                player.Start();
+                try
+                {
+                    Assert.True(PluginRun.poll(() => run.plugin.getConnectedHostProperties().Result == hostProperties));
+                    var scan = Task.Run(() => run.plugin.executeCommand("build_library", new string[0]));
+                    Assert.True(scan.Wait(TimeSpan.FromSeconds(90)));
+                    Assert.Equal("Found 3 movies.", scan.Result);
+                }
+                finally
+                {
+                    player.Stop();
+                }
             }
         }
 
