@@ -304,25 +304,23 @@ namespace KaleidescapeMediaInterface
             // Reached once the loop ends or throws. Unless stoplisten has cleared _listen, it
             // reconnects if the link is gone, and starts listening again by recursion. A failed
             // reconnect is only logged and ends the listening.
-            if (_listen && (tc == null || !tc.IsConnected))
+            if (_listen)
             {
-                // trying to reconnect
-                try
+                if (tc == null || !tc.IsConnected)
                 {
-                    if (tc != null)
-                        tc.disconnect();
-                    tc = new TelnetConnection(hostaddress, tcpPort);
+                    // trying to reconnect
+                    try
+                    {
+                        if (tc != null)
+                            tc.disconnect();
+                        tc = new TelnetConnection(hostaddress, tcpPort);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("Error connecting: " + ex.Message);
+                        return;
+                    }
                 }
-                catch (Exception ex)
-                {
-                    Console.WriteLine("Error connecting: " + ex.Message);
-                    return;
-                }
-                listenfordata();
-            }
-            else if (_listen)
-            {
-                // the loop threw while the link is still up
                 listenfordata();
             }
                
