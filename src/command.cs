@@ -29,7 +29,7 @@ namespace KaleidescapeMediaInterface
         private static string scrubcommandmessage(string message)
         {
             var str = "";
-            var inescape = false;
+            var terminated = false;
             var escaped = false;
             var escapedchar = '\0';
             foreach (var ch in message)
@@ -76,7 +76,7 @@ namespace KaleidescapeMediaInterface
                     case ':':
                         // Reaching ':' marks the field as properly terminated; without it an error
                         // is logged but the partial text is still returned.
-                        inescape = true;
+                        terminated = true;
                         break;
                     case '/':
                         break;
@@ -94,7 +94,7 @@ namespace KaleidescapeMediaInterface
                 break;
             }
 
-            if (!inescape)
+            if (!terminated)
             {
                 System.Console.WriteLine("Error, field not terminated");
             }
@@ -115,7 +115,7 @@ namespace KaleidescapeMediaInterface
                 var checksum = 0;
                 // The expected value is the text after the final ':', with any leading '/'
                 // removed; a non-numeric tail throws and the method returns false.
-                var testmessage = Convert.ToInt32(message.Split(':').ToList().Last().TrimStart('/'));
+                var expectedchecksum = Convert.ToInt32(message.Split(':').ToList().Last().TrimStart('/'));
 
                 // Assumes the checksum is exactly two characters; a longer or shorter tail shifts
                 // which characters get summed.
@@ -127,7 +127,7 @@ namespace KaleidescapeMediaInterface
                     checksum %= 100;
                 }
 
-                valid = (checksum == testmessage);
+                valid = (checksum == expectedchecksum);
 
             }
             catch
