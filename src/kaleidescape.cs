@@ -16,8 +16,8 @@ namespace KaleidescapeMediaInterface
         public const string DEVICE_TYPE_NAME = "DEVICE_TYPE_NAME";
         public const string DEVICE_POWER_STATE = "DEVICE_POWER_STATE";
         public const string PLAYER_RESTART = "PLAYER_RESTART";
-        public const string GET_PLAY_STATUS = "PLAY_STATUS";
-        public const string GET_PLAYING_TITLE_NAME = "PLAYING_TITLE_NAME";
+        public const string PLAY_STATUS = "PLAY_STATUS";
+        public const string PLAYING_TITLE_NAME = "PLAYING_TITLE_NAME";
         public const string UI_STATE = "UI_STATE";
         public const string MOVIE_LOCATION = "MOVIE_LOCATION";
         public const string SYSTEM_READINESS_STATE = "SYSTEM_READINESS_STATE";
@@ -377,7 +377,7 @@ namespace KaleidescapeMediaInterface
                 {
                     if (e.eventMessage[0].messagename != null)
                     {
-                        if (e.eventMessage[0].messagename.ToUpper() == "CONTENT_DETAILS_OVERVIEW")
+                        if (e.eventMessage[0].messagename.ToUpper() == response.CONTENT_DETAILS_OVERVIEW)
                         {
                             // Starts a new details object so fields from the previous title do not
                             // carry over.
@@ -546,7 +546,7 @@ namespace KaleidescapeMediaInterface
                             {
                             }
                         }
-                        else if (e.eventMessage[0].messagename.ToUpper() == response.GET_PLAY_STATUS)
+                        else if (e.eventMessage[0].messagename.ToUpper() == response.PLAY_STATUS)
                         {
                             try
                             {
@@ -564,7 +564,7 @@ namespace KaleidescapeMediaInterface
                             {
                             }
                         }
-                        else if (e.eventMessage[0].messagename.ToUpper() == response.GET_PLAYING_TITLE_NAME)
+                        else if (e.eventMessage[0].messagename.ToUpper() == response.PLAYING_TITLE_NAME)
                         {
                         }
                         else if (e.eventMessage[0].messagename.ToUpper() == response.PLAYER_RESTART)
