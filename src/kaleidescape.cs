@@ -466,13 +466,13 @@ namespace KaleidescapeMediaInterface
                         {
                             try
                             {
-                                var _di = new DeviceInfo(e.eventMessage[0]);
+                                var reply = new DeviceInfo(e.eventMessage[0]);
                                 // The three device-info replies share a single event, which always
                                 // carries the latest copy of all three, some of which may still be
                                 // null.
-                                if (_deviceInfo == null || !_deviceInfo.Equals(_di))
+                                if (_deviceInfo == null || !_deviceInfo.Equals(reply))
                                 {
-                                    _deviceInfo = new DeviceInfo(e.eventMessage[0]);
+                                    _deviceInfo = reply;
                                     var d = new deviceInfoEventArgs();
                                     d.deviceinfo = _deviceInfo;
                                     d.devicetype = _deviceTypename;
@@ -489,11 +489,11 @@ namespace KaleidescapeMediaInterface
                         {
                             try
                             {
-                                var _di = new DeviceTypeName(e.eventMessage[0]);
+                                var reply = new DeviceTypeName(e.eventMessage[0]);
 
-                                if (_deviceTypename == null || !_deviceTypename.Equals(_di))
+                                if (_deviceTypename == null || !_deviceTypename.Equals(reply))
                                 {
-                                    _deviceTypename = new DeviceTypeName(e.eventMessage[0]);
+                                    _deviceTypename = reply;
                                     var d = new deviceInfoEventArgs();
                                     d.deviceinfo = _deviceInfo;
                                     d.devicetype = _deviceTypename;
@@ -510,10 +510,10 @@ namespace KaleidescapeMediaInterface
                         {
                             try
                             {
-                                var _di = new PowerState(e.eventMessage[0]);
-                                if (_powerstate == null || !_powerstate.Equals(_di))
+                                var reply = new PowerState(e.eventMessage[0]);
+                                if (_powerstate == null || !_powerstate.Equals(reply))
                                 {
-                                    _powerstate = _di;
+                                    _powerstate = reply;
                                     // trigger event
                                     var d = new powerStateEventArgs();
                                     OnPowerStateChanged(d);
@@ -528,11 +528,11 @@ namespace KaleidescapeMediaInterface
                         {
                             try
                             {
-                                var _di = new FriendlyName(e.eventMessage[0]);
-                                if (_friendlyname == null || !_friendlyname.Equals(_di))
+                                var reply = new FriendlyName(e.eventMessage[0]);
+                                if (_friendlyname == null || !_friendlyname.Equals(reply))
 
                                 {
-                                    _friendlyname = _di;
+                                    _friendlyname = reply;
                                     var d = new deviceInfoEventArgs();
                                     d.deviceinfo = _deviceInfo;
                                     d.devicetype = _deviceTypename;
@@ -550,11 +550,11 @@ namespace KaleidescapeMediaInterface
                         {
                             try
                             {
-                                var _di = new PlayStatus(e.eventMessage[0]);
+                                var reply = new PlayStatus(e.eventMessage[0]);
 
-                                if (_playstatus == null || !_playstatus.Equals(_di))
+                                if (_playstatus == null || !_playstatus.Equals(reply))
                                 {
-                                    _playstatus = _di;
+                                    _playstatus = reply;
                                     // trigger event
                                     var d = new playStatusEventArgs();
                                     OnPlayStatusChanged(d);
@@ -574,10 +574,10 @@ namespace KaleidescapeMediaInterface
                         {
                             try
                             {
-                                var _di = new SystemReadiness(e.eventMessage[0]);
-                                if (_systemReadiness == null || !_systemReadiness.Equals(_di))
+                                var reply = new SystemReadiness(e.eventMessage[0]);
+                                if (_systemReadiness == null || !_systemReadiness.Equals(reply))
                                 {
-                                    _systemReadiness = _di;
+                                    _systemReadiness = reply;
                                     var d = new systemReadinessStateEventArgs();
                                     OnSystemReadinessChanged(d);
                                 }
@@ -590,10 +590,10 @@ namespace KaleidescapeMediaInterface
                         {
                             try
                             {
-                                var _di = new UiState(e.eventMessage[0]);
-                                if (_uiState == null || !_uiState.Equals(_di))
+                                var reply = new UiState(e.eventMessage[0]);
+                                if (_uiState == null || !_uiState.Equals(reply))
                                 {
-                                    _uiState = _di;
+                                    _uiState = reply;
                                     var d = new uiStateEventArgs();
                                     OnUiStateChanged(d);
                                 }
