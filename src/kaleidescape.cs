@@ -246,7 +246,7 @@ namespace KaleidescapeMediaInterface
                     }
 
                     string s = tc.Read();
-                    if (!string.IsNullOrWhiteSpace(s) &&  !string.IsNullOrEmpty(s))
+                    if (!string.IsNullOrWhiteSpace(s))
                     {
                         Console.WriteLine(s);
                         
@@ -256,7 +256,7 @@ namespace KaleidescapeMediaInterface
                         // the next check skips them.
                         foreach (var dat in s.Split("\r\n".ToCharArray()).ToList())
                         {
-                            if (!string.IsNullOrWhiteSpace(dat) && !string.IsNullOrEmpty(dat))
+                            if (!string.IsNullOrWhiteSpace(dat))
                             {
                                 var rawdata = Command.parseCommandResponse(dat);
                                 if (rawdata != null && rawdata.isvalidchecksum)
@@ -358,8 +358,7 @@ namespace KaleidescapeMediaInterface
                     var sel = new selectionChangedEventArgs();
                     sel.eventMessage = em;
                     OnHighlightedSlectionChanged(sel);
-                    var x = commandPrefix + commands.GET_CONTENT_DETAILS + HIGHLIGHTED_SELECTION_HANDLE + "::";
-                    executeCommand(x);
+                    executeCommand(commandPrefix + commands.GET_CONTENT_DETAILS + HIGHLIGHTED_SELECTION_HANDLE + "::");
                     break;
             }
         }
