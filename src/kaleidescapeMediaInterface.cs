@@ -217,21 +217,21 @@ namespace KaleidescapeMediaInterface
                     //get the ip value
                     for (int i = 0; this.conecteddeviceip == null && i < retrycount; i++)
                     {
-                        this.trycommand("GET_DEVICE_INFO:");
+                        this.trycommand(commands.GET_DEVICE_INFO);
                     }
 
                     for (int i = 0; this.devicename == null && i < retrycount; i++)
                     {
-                        this.trycommand("GET_FRIENDLY_NAME:");
+                        this.trycommand(commands.GET_FRIENDLY_NAME);
                     }
                     for (int i = 0; this.devicetype == null && i < retrycount; i++)
                     {
-                        this.trycommand("GET_DEVICE_TYPE_NAME:");
+                        this.trycommand(commands.GET_DEVICE_TYPE_NAME);
                     }
                     // The readiness and power-state queries are sent once and are not checked for
                     // a reply here.
-                    this.trycommand("GET_SYSTEM_READINESS_STATE:");
-                    this.trycommand("GET_DEVICE_POWER_STATE:");
+                    this.trycommand(commands.GET_SYSTEM_READINESS_STATE);
+                    this.trycommand(commands.GET_DEVICE_POWER_STATE);
 
                     if (player != null && player.isConnected() == true)
                     { //if we're still connected give this device a name.
@@ -1128,17 +1128,17 @@ namespace KaleidescapeMediaInterface
                     // try as trycommand does, while its field is still empty.
                     for (int i = 0; this.testdeviceip == "" && i < retrycount * 5; i++)
                     {
-                        testPlayer.executeCommand(this.commandPrefix + "GET_DEVICE_INFO:");
+                        testPlayer.executeCommand(this.commandPrefix + commands.GET_DEVICE_INFO);
                         System.Threading.Thread.Sleep(200);
                     }
                     for (int i = 0; this.testdevicename == "" && i < retrycount * 5; i++)
                     {
-                        testPlayer.executeCommand(this.commandPrefix + "GET_FRIENDLY_NAME:");
+                        testPlayer.executeCommand(this.commandPrefix + commands.GET_FRIENDLY_NAME);
                         System.Threading.Thread.Sleep(200);
                     }
                     for (int i = 0; this.testdevicetype == "" && i < retrycount * 5; i++)
                     {
-                        testPlayer.executeCommand(this.commandPrefix + "GET_DEVICE_TYPE_NAME:");
+                        testPlayer.executeCommand(this.commandPrefix + commands.GET_DEVICE_TYPE_NAME);
                         System.Threading.Thread.Sleep(200);
                     }
                 }
@@ -1286,21 +1286,21 @@ namespace KaleidescapeMediaInterface
         {
             library.Clear();
             buildlibrary = true;
-            this.player.executeCommand(this.commandPrefix + "LEAVE_STANDBY:",false);
+            this.player.executeCommand(this.commandPrefix + commands.LEAVE_STANDBY,false);
             while (this.buildlibrary && player._uiState == null)
             {
-                this.player.executeCommand(this.commandPrefix + "GET_UI_STATE:", false);
+                this.player.executeCommand(this.commandPrefix + commands.GET_UI_STATE, false);
                 System.Threading.Thread.Sleep(3000);
             }
             while (this.buildlibrary && (player._uiState != null && player._uiState.screen != screen.movie_list))
             { //make sure we return to the movie screen
-                this.player.executeCommand(this.commandPrefix + "GO_MOVIE_LIST:", false);
+                this.player.executeCommand(this.commandPrefix + commands.GO_MOVIE_LIST, false);
                 System.Threading.Thread.Sleep(3000);
             }
 
             while (this.buildlibrary && player._contentdetails == null)
             {
-                player.executeCommand(commandPrefix + "GET_HIGHLIGHTED_SELECTION:", false);
+                player.executeCommand(commandPrefix + commands.GET_HIGHLIGHTED_SELECTION, false);
                 System.Threading.Thread.Sleep(3000);
             }
             //move to the first one of all letters.
@@ -1313,9 +1313,9 @@ namespace KaleidescapeMediaInterface
                 prev = player._contentdetails;
                 // Two page-ups are sent per pass, with a pause between them so the player can
                 // register each key.
-                player.executeCommand(commandPrefix + "PAGE_UP:", false);
+                player.executeCommand(commandPrefix + commands.PAGE_UP, false);
                 System.Threading.Thread.Sleep(1000);
-                player.executeCommand(commandPrefix + "PAGE_UP:", false);
+                player.executeCommand(commandPrefix + commands.PAGE_UP, false);
                 System.Threading.Thread.Sleep(3000);
 
             }
@@ -1344,7 +1344,7 @@ namespace KaleidescapeMediaInterface
                         catch { }
                     }
                 prevdetails = player._contentdetails;
-                player.executeCommand(commandPrefix + "DOWN:", false);
+                player.executeCommand(commandPrefix + commands.DOWN, false);
                 System.Threading.Thread.Sleep(3000);
                 
             }
