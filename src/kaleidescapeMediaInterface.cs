@@ -530,14 +530,6 @@ namespace KaleidescapeMediaInterface
                 {
 
                     int year = this.pdo.year;
-                    try
-                    {
-                        year = this.pdo.year;
-                    }
-                    catch
-                    {
-
-                    }
 
                     TmdbMovie movie = new TmdbMovie();
                     string imdbid = null;
@@ -876,22 +868,17 @@ namespace KaleidescapeMediaInterface
                     }
 
                 }
-                int tmdbid = movie.id;
-                imdbid = movie.imdb_id;
-                string posterpath = movie.poster_path;
-                string fanartpath = movie.backdrop_path;
-
                 // The configuration gives the image base URL. Each image URL is the base URL, then
                 // the size name "original", then the image path.
                 var config = tmdb.GetConfiguration();
-                string posterSizes = config.images.base_url;
-                string backdropSize = "original";
+                string imagebaseurl = config.images.base_url;
+                string imagesize = "original";
 
-                String smallposterurl = posterSizes + "original" + movie.poster_path;
+                String posterurl = imagebaseurl + imagesize + movie.poster_path;
                 
                 try
                 {
-                    System.Drawing.Image img = System.Drawing.Image.FromStream(System.Net.WebRequest.Create(smallposterurl).GetResponse().GetResponseStream());
+                    System.Drawing.Image img = System.Drawing.Image.FromStream(System.Net.WebRequest.Create(posterurl).GetResponse().GetResponseStream());
                     mediaArtwork.posterImage = img;
                 }
                 catch (Exception ex)
@@ -900,7 +887,7 @@ namespace KaleidescapeMediaInterface
                 }
                 try
                 {
-                    System.Drawing.Image img = System.Drawing.Image.FromStream(System.Net.WebRequest.Create(posterSizes + "original" + movie.backdrop_path).GetResponse().GetResponseStream());
+                    System.Drawing.Image img = System.Drawing.Image.FromStream(System.Net.WebRequest.Create(imagebaseurl + imagesize + movie.backdrop_path).GetResponse().GetResponseStream());
                     mediaArtwork.fanartImage = img;
                 }
                 catch (Exception ex)
