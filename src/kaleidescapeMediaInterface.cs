@@ -163,7 +163,7 @@ namespace KaleidescapeMediaInterface
                 // Progress is a percentage from 0 to 100. For example, 1800 / 7200 gives 25.0. A
                 // title length of 0 gives NaN or Infinity under double division rather than
                 // throwing.
-                pp.progress = (double)player._playstatus.title_loc_secs / (double)player._playstatus.title_length_secs * 100.0;
+                pp.progress = (double)player._playstatus.title_loc_secs / player._playstatus.title_length_secs * 100.0;
 
                 // Only the stopped mode raises PlaybackStopped here. A paused mode leaves the
                 // result unchanged apart from the figures computed above.
@@ -278,8 +278,6 @@ namespace KaleidescapeMediaInterface
                 //fire the event to update the connection state.
                 MediaPlayerInterface.connectionStatusEventArgs e = new MediaPlayerInterface.connectionStatusEventArgs();
                 e.pluginID = this.pluginID;
-                e.isConnected = false;
-                e.connectedHostProperties = "";
 
                 string iconfilename = "";
                 e.connectedHostProperties = connectedtostring;
@@ -437,9 +435,6 @@ namespace KaleidescapeMediaInterface
                         else if (player._playstatus.mode == playmode.paused)
                         {
                             this.playStatus = MediaPlayerInterface.playbackStatus.PAUSED;
-                            playbackEventArgs pea = new playbackEventArgs();
-                            pea.status = this.playStatus;
-
                         }
                         else if (player._playstatus.mode == playmode.stopped)
                         {
@@ -1228,8 +1223,6 @@ namespace KaleidescapeMediaInterface
                 //fire the event to update the connection state.
                 MediaPlayerInterface.connectionStatusEventArgs e = new MediaPlayerInterface.connectionStatusEventArgs();
                 e.pluginID = this.pluginID;
-                e.isConnected = false;
-                e.connectedHostProperties = "";
 
                 string iconfilename = "";
                 e.connectedHostProperties = connectedtostring;
