@@ -588,7 +588,7 @@ namespace KaleidescapeMediaInterface
             string customidsfile = "custom_ids.xml";
             UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
             var executingDirectory = new FileInfo(Uri.UnescapeDataString(uri.Path)).DirectoryName;
-            customidsfile = Path.Combine(executingDirectory, "custom_ids.xml");
+            customidsfile = Path.Combine(executingDirectory, customidsfile);
 
             if (File.Exists(customidsfile))
             {
