@@ -41,8 +41,6 @@ namespace KaleidescapeMediaInterface
                     escapedchar = ch;
                     switch (ch)
                     {
-                        case 'd':
-                            break;
                         case 'n':
                             escapedchar = '\n';
                             break;
@@ -51,15 +49,6 @@ namespace KaleidescapeMediaInterface
                             break;
                         case 't':
                             escapedchar = '\t';
-                            break;
-                        case '/':
-                            escapedchar = '/';
-                            break;
-                        case ':':
-                            escapedchar = ':';
-                            break;
-                        case '\\':
-                            escapedchar = '\\';
                             break;
                     }
 
